@@ -32,8 +32,12 @@ namespace SolarDumper
             Console.ReadLine();
         }
 
+        private static readonly object CycleLock = new Object();
+
         private static void getImages(Object sender, ElapsedEventArgs e)
         {
+            // Each Dumper's Dispose clears the shared statics, so a tick waits for one still running.
+            lock (CycleLock)
             using (Dumper dump = new Dumper())
             {
                 Console.Write(".");

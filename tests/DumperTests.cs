@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SolarDumper.Tests
@@ -116,6 +119,34 @@ namespace SolarDumper.Tests
 
             foreach (var type in new[] { "0171", "0304" })
                 Assert.Equal(expected.Contains(type) ? 1 : 0, Downloads(type).Length);
+        }
+
+        // Two timer ticks in this process: the first one's download is held until the second has had its turn.
+        [Fact]
+        public void ATickDuringARunningOneLetsItFinish()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port);
+            var tick = typeof(Program).GetMethod("getImages", BindingFlags.NonPublic | BindingFlags.Static);
+            Action run = () => tick.Invoke(null, new object[] { null, null });
+            var running = Task.Run(run);
+            Task overlapping;
+            using (var held = proxy.AcceptTcpClient())
+            {
+                // Every later request is dropped at once.
+                new Thread(() => { while (true) proxy.AcceptTcpClient().Close(); }) { IsBackground = true }.Start();
+                overlapping = Task.Run(run);
+                try { overlapping.Wait(2000); } catch (AggregateException) { }
+                var reader = new StreamReader(held.GetStream());
+                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                var answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 0\r\n\r\n");
+                held.GetStream().Write(answer, 0, answer.Length);
+                Assert.True(running.Wait(30000));
+            }
+            try { overlapping.Wait(30000); } catch (AggregateException) { }
+            proxy.Stop();
+            foreach (var download in Directory.GetFiles(BinDir, "0304_*.jpg")) File.Delete(download);
         }
     }
 }
