@@ -22,11 +22,11 @@ namespace SolarDumper
                 Console.Write(".");
                 dump.GetFiles();
             }
-            System.Timers.Timer start = new System.Timers.Timer(interval);
-            start.Elapsed += new ElapsedEventHandler(getImages);
-            start.Enabled = true;
-            start.Start();
-            GC.KeepAlive(start);
+            System.Timers.Timer timer = new System.Timers.Timer(interval);
+            timer.Elapsed += new ElapsedEventHandler(getImages);
+            timer.Enabled = true;
+            timer.Start();
+            GC.KeepAlive(timer);
             // The timer thread is a background thread, so blocking here keeps the process alive;
             // pressing Enter ends it.
             Console.ReadLine();
